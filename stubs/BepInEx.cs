@@ -58,7 +58,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     /// <summary>Base of every plug-in: a MonoBehaviour with its own log source and config file.</summary>
@@ -348,7 +347,7 @@ namespace BepInEx.Bootstrap
         {
             BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
             Log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-            var info = new PluginInfo { Metadata = metadata, Location = type.Assembly.Location };
+            var info = new PluginInfo { Metadata = metadata };
             PluginInfos[metadata.GUID] = info;
             var holder = new GameObject(metadata.Name);
             holder.transform.SetParent(manager.transform, false);

@@ -21,14 +21,11 @@ namespace ExitGames.Client.Photon
     {
         public byte Code;
         public object CustomData;
-        public int Sender;
     }
 
     public struct SendOptions
     {
-        public bool Reliability;
-
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -43,16 +40,9 @@ namespace Photon.Realtime
 
     public class Player
     {
-        private static int lastActorNumber;
-
-        public Player(string nickName)
-        {
-            NickName = nickName;
-            ActorNumber = ++lastActorNumber;
-        }
+        public Player(string nickName) => NickName = nickName;
 
         public string NickName { get; }
-        public int ActorNumber { get; }
     }
 
     /// <summary>The room; its first player is the master client.</summary>
@@ -99,7 +89,7 @@ namespace Photon.Pun
                 foreach (Player target in targets)
                 {
                     LocalPlayer = target;
-                    EventReceived?.Invoke(new EventData { Code = eventCode, CustomData = eventContent, Sender = sender.ActorNumber });
+                    EventReceived?.Invoke(new EventData { Code = eventCode, CustomData = eventContent });
                 }
             }
             finally
