@@ -150,9 +150,9 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(string.Empty));
+            entries.Add(entry);
             if (fileValues.TryGetValue((section, key), out string text))
                 entry.SetSerializedValue(text);
-            entries.Add(entry);
             if (saveOnInit)
                 Save();
             return entry;
