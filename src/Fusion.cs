@@ -53,7 +53,7 @@ namespace ShrinkingCart
         }
 
         /// <summary>Number of normal C.A.R.T.s purchased.</summary>
-        internal static int OwnedCarts() => Purchased("Item Cart Medium");
+        internal static int OwnedCarts() => Purchased(CartItem.NormalName);
 
         /// <summary>Starts fusing with the cart the player is holding.</summary>
         internal static void Request(PhysGrabCart cart)
@@ -133,7 +133,7 @@ namespace ShrinkingCart
             // These counts are read before the changes, because the new values below are computed
             // from them.
             int owned = OwnedCarts();
-            int ownedAll = PurchasedTotal("Item Cart Medium");
+            int ownedAll = PurchasedTotal(CartItem.NormalName);
 
             // Use up the shop list for the carts still to go.
             var chosen = new List<string>();
@@ -146,7 +146,7 @@ namespace ShrinkingCart
             {
                 if (chosen.Count >= CartsNeeded)
                     break;
-                if (name.StartsWith("Item Cart Medium/") && !spoken.Contains(name))
+                if (name.StartsWith(CartItem.NormalName + "/") && !spoken.Contains(name))
                     chosen.Add(name);
             }
             foreach (string name in chosen)
@@ -158,9 +158,9 @@ namespace ShrinkingCart
             }
 
             // Move the amounts from the normal C.A.R.T. to the new one.
-            SetPurchased("Item Cart Medium", owned - CartsNeeded, Mathf.Max(0, ownedAll - CartsNeeded));
-            SetPurchased("Item Cart Shrinking", Purchased("Item Cart Shrinking") + 1,
-                PurchasedTotal("Item Cart Shrinking") + 1);
+            SetPurchased(CartItem.NormalName, owned - CartsNeeded, Mathf.Max(0, ownedAll - CartsNeeded));
+            SetPurchased(CartItem.ShrinkingName, Purchased(CartItem.ShrinkingName) + 1,
+                PurchasedTotal(CartItem.ShrinkingName) + 1);
 
             // Only carts standing in the level are destroyed; the entries filled from the shop
             // list had no object here.
@@ -171,7 +171,7 @@ namespace ShrinkingCart
             stats.StartCoroutine(SpawnShrinkingCart(heldPosition, heldRotation));
 
             Plugin.Log.LogInfo($"Fused {CartsNeeded} C.A.R.T.s. Normal carts left: {OwnedCarts()}, " +
-                               $"Shrinking C.A.R.T.s: {Purchased("Item Cart Shrinking")}.");
+                               $"Shrinking C.A.R.T.s: {Purchased(CartItem.ShrinkingName)}.");
             Announce(ResultFused);
         }
 
