@@ -7,14 +7,12 @@
  * Shrinking one. Finally it destroys the picked carts and spawns the new cart after a delay, and
  * the master shows the outcome and relays it to the others as an int code.
  */
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
-using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
 using NetEvents = REPOLib.Modules.NetworkingEvents;
@@ -112,9 +110,9 @@ namespace ShrinkingCart
 
             // The names are collected before the list is trimmed. This keeps the shop loop below
             // from picking entries of carts that stand in the level beyond the nearest four.
-            var spoken = new HashSet<string>();  // the carts in the level, by their shop names
+            var inLevel = new HashSet<string>();  // the carts in the level, by their shop names
             foreach (var cart in carts)
-                spoken.Add(InstanceName(cart));
+                inLevel.Add(InstanceName(cart));
             if (carts.Count > CartsNeeded)
                 carts.RemoveRange(CartsNeeded, carts.Count - CartsNeeded);
 
@@ -141,12 +139,12 @@ namespace ShrinkingCart
                 chosen.Add(InstanceName(cart));
             // Example: 2 carts stand in the level and 5 are bought. chosen starts with those 2
             // names, and this loop adds the first 2 keys that begin with "Item Cart Medium/" and
-            // are not in spoken.
+            // are not in inLevel.
             foreach (string name in stats.item.Keys)
             {
                 if (chosen.Count >= CartsNeeded)
                     break;
-                if (name.StartsWith(CartItem.NormalName + "/") && !spoken.Contains(name))
+                if (name.StartsWith(CartItem.NormalName + "/") && !inLevel.Contains(name))
                     chosen.Add(name);
             }
             foreach (string name in chosen)
