@@ -62,9 +62,9 @@ namespace ShrinkingCart
                 if (SemiFunc.IsMultiplayer() && !PhotonNetwork.IsMasterClient &&
                     PhotonNetwork.CurrentRoom != null &&
                     PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out object fromHost) &&
-                    fromHost is int hosts)
+                    fromHost is int hostPercent)
                 {
-                    percent = hosts;
+                    percent = hostPercent;
                 }
                 // Example: 50 gives 1 - 0.5 = 0.5, and 75 gives 0.25. A room value of 95 is
                 // clamped to 90 and gives 0.1.
