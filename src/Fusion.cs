@@ -15,8 +15,6 @@ using HarmonyLib;
 using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
-using NetEvents = REPOLib.Modules.NetworkingEvents;
-using NetEvent = REPOLib.Modules.NetworkedEvent;
 
 namespace ShrinkingCart
 {
@@ -39,15 +37,15 @@ namespace ShrinkingCart
         private const int ResultFused = 0;     // the Shrinking C.A.R.T. reached the inventory
         private const int ResultNotEmpty = 1;  // a cart holds valuables, fusing refused
 
-        private static NetEvent requestEvent;  // from a client to the master: "please fuse"
-        private static NetEvent resultEvent;   // from the master to everyone: the new result
+        private static NetworkedEvent requestEvent;  // from a client to the master: "please fuse"
+        private static NetworkedEvent resultEvent;   // from the master to everyone: the new result
 
         /// <summary>Creates the two events. They must be made the same way on all clients.</summary>
         internal static void RegisterNetworkEvents()
         {
             // Plugin.Awake calls this once at load, before any request can be raised.
-            requestEvent = new NetEvent("ShrinkingCart Request", OnRequest);
-            resultEvent = new NetEvent("ShrinkingCart Result", OnResult);
+            requestEvent = new NetworkedEvent("ShrinkingCart Request", OnRequest);
+            resultEvent = new NetworkedEvent("ShrinkingCart Result", OnResult);
         }
 
         /// <summary>Number of normal C.A.R.T.s purchased.</summary>
@@ -66,7 +64,7 @@ namespace ShrinkingCart
             PhotonView view = cart.GetComponent<PhotonView>();
             // Only the ViewID int is sent, and OnRequest resolves it back to the cart on the
             // master.
-            requestEvent.RaiseEvent(view.ViewID, NetEvents.RaiseMasterClient, SendOptions.SendReliable);
+            requestEvent.RaiseEvent(view.ViewID, NetworkingEvents.RaiseMasterClient, SendOptions.SendReliable);
         }
 
         private static void OnRequest(EventData data)
@@ -226,7 +224,7 @@ namespace ShrinkingCart
             // The event goes to others only, because ShowResult already ran locally. In
             // singleplayer nothing is sent.
             if (SemiFunc.IsMultiplayer())
-                resultEvent.RaiseEvent(result, NetEvents.RaiseOthers, SendOptions.SendReliable);
+                resultEvent.RaiseEvent(result, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
         }
 
         private static void OnResult(EventData data)
