@@ -19,10 +19,10 @@ namespace ShrinkingCart
     {
         static bool Prefix(PhysGrabCart __instance)
         {
-            PhysGrabObject cart = __instance.GetComponent<PhysGrabObject>();
+            PhysGrabObject grabObject = __instance.GetComponent<PhysGrabObject>();
             // If any condition fails, the method returns true so the game's own StateMessages runs
             // unchanged.
-            if (!cart.grabbedLocal || CartItem.Shrinking == null || !SemiFunc.RunIsLevel() ||
+            if (!grabObject.grabbedLocal || CartItem.Shrinking == null || !SemiFunc.RunIsLevel() ||
                 Fusion.OwnedCarts() < Fusion.CartsNeeded || !CartItem.IsNormalCart(__instance))
                 return true;
 
